@@ -1,0 +1,51 @@
+using GalteTia.Desktop.App.Infrastructure;
+using GalteTia.Desktop.App.Services;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Threading;
+using System.Windows;
+
+namespace GalteTia.Desktop.App.ViewModels;
+
+public sealed partial class MainViewModel : ObservableObject
+{
+    #region Heartbeat & Session
+
+    /// <summary>
+    /// async void is required by the timer's event signature, so exceptions escaping here would be
+    /// unobservable; the catch below keeps every failure inside the handler.
+    /// </summary>
+    private async void OnHeartbeatTick(object? sender, EventArgs e)
+    {
+        // No connection log id means no server session to report against, so ticks before connect
+        // or after disconnect send nothing.
+        if (!_connectionLogId.HasValue) return;
+        try
+        {
+            await RefreshTrafficMetricsAsync(CancellationToken.None);
+            await RefreshPingMetricsAsync(CancellationToken.None);
+
+            // Snapshot the counters after both refreshes so the heartbeat sends one consistent set
+            // of values.
+            var traffic = new TrafficSnapshot(BytesIn, BytesOut);
+            var ping = new PingSnapshot(PingMs, JitterMs, PacketLossPercent);
+            // Ten-second cap so a hung request cannot pile up behind later ticks indefinitely.
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            await _apiClient.SendHeartbeatAsync(
+                _connectionLogId.Value,
+                traffic.BytesIn,
+                traffic.BytesOut,
+                sessionDurationSeconds: (int)(_sessionStopwatch?.Elapsed.TotalSeconds ?? 0),
+                pingMs: ping.PingMs,
+                jitterMs: ping.JitterMs,
+                packetLossPercent: ping.PacketLossPercent,
+                cts.Token);
+        }
+        catch
+        {
+            // Heartbeat is best-effort; never let it break the UI loop.
+        }
+    }
+
+    #endregion
+}
