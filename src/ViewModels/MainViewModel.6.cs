@@ -15,7 +15,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// async void is required by the timer's event signature, so exceptions escaping here would be
     /// unobservable; the catch below keeps every failure inside the handler.
     /// </summary>
-    private async void OnHeartbeatTick(object? sender, EventArgs e)
+    private async void HeartbeatTimer_Tick(object? sender, EventArgs e)
     {
         // No connection log id means no server session to report against, so ticks before connect
         // or after disconnect send nothing.

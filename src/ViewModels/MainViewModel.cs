@@ -54,6 +54,109 @@ namespace GalteTia.Desktop.App.ViewModels
         public RelayCommand PickFeedbackAttachmentCommand { get; }
         public RelayCommand RemoveFeedbackAttachmentCommand { get; }
         public RelayCommand<string> OpenExternalLinkCommand { get; }
+        public AsyncRelayCommand LoginCommand { get; }
+        public AsyncRelayCommand RegisterCommand { get; }
+        public AsyncRelayCommand VerifyOtpCommand { get; }
+        public AsyncRelayCommand ResendOtpCommand { get; }
+        public AsyncRelayCommand SendPasswordResetCommand { get; }
+        public AsyncRelayCommand RefreshServersCommand { get; }
+        public AsyncRelayCommand ConnectCommand { get; }
+        public AsyncRelayCommand DisconnectCommand { get; }
+        public RelayCommand ToggleConnectionCommand { get; }
+        public RelayCommand OpenCancelSubscriptionCommand { get; }
+        public RelayCommand SwitchToRegisterCommand { get; }
+        public RelayCommand SwitchToLoginCommand { get; }
+        public RelayCommand SwitchToForgotPasswordCommand { get; }
+        public RelayCommand CancelVerificationCommand { get; }
+        public RelayCommand OpenServerListCommand { get; }
+        public RelayCommand CloseServerListCommand { get; }
+        public RelayCommand<ServerModel> SelectServerCommand { get; }
+        public RelayCommand OpenPaymentCenterCommand { get; }
+        public RelayCommand<int> StartSubscriptionCheckoutCommand { get; }
+        public RelayCommand<string> NavigateCommand { get; }
+
+        public MainViewModel(ApiClient apiClient, VpnEngineService vpnEngine, DesktopNotificationService? notificationService)
+        {
+            _apiClient = apiClient;
+            _vpnEngine = vpnEngine;
+            _notificationService = notificationService;
+
+            _serversView = System.Windows.Data.CollectionViewSource.GetDefaultView(Servers);
+            _serversView.Filter = FilterServer;
+            SupportTicketsView = System.Windows.Data.CollectionViewSource.GetDefaultView(SupportTickets);
+            SupportTicketsView.Filter = FilterSupportTicket;
+
+            LoginCommand = new AsyncRelayCommand(LoginAsync, () => !IsBusy);
+            RegisterCommand = new AsyncRelayCommand(RegisterAsync, () => !IsBusy);
+            VerifyOtpCommand = new AsyncRelayCommand(VerifyOtpAsync, () => !IsBusy && IsVerificationMode);
+            ResendOtpCommand = new AsyncRelayCommand(ResendOtpAsync, () => CanResendOtp);
+            SendPasswordResetCommand = new AsyncRelayCommand(SendPasswordResetAsync, () => !IsBusy && IsPasswordResetEnabled);
+            RefreshServersCommand = new AsyncRelayCommand(() => LoadServersAsync(), () => IsAuthenticated && !IsBusy);
+            ConnectCommand = new AsyncRelayCommand(ConnectAsync, () => IsAuthenticated && !IsBusy && !IsConnected);
+            DisconnectCommand = new AsyncRelayCommand(DisconnectAsync, () => IsConnected || _isConnectionTransition);
+            // A plain command, so a second press while connecting reaches the cancel prompt.
+            ToggleConnectionCommand = new RelayCommand(() => _ = ToggleConnectionAsync(), () => IsAuthenticated && (!IsBusy || _isConnectionTransition));
+            OpenCancelSubscriptionCommand = new RelayCommand(() => SetCurrentPage("profile-cancel-subscription"), () => ShowCancelSubscription);
+            SwitchToRegisterCommand = new RelayCommand(SwitchToRegister);
+            SwitchToLoginCommand = new RelayCommand(SwitchToLogin);
+            SwitchToForgotPasswordCommand = new RelayCommand(SwitchToForgotPassword, () => IsPasswordResetEnabled);
+            CancelVerificationCommand = new RelayCommand(CancelVerification);
+            OpenServerListCommand = new RelayCommand(OpenServerList);
+            CloseServerListCommand = new RelayCommand(CloseServerList);
+            SelectServerCommand = new RelayCommand<ServerModel>(SelectServer);
+            OpenPaymentCenterCommand = new RelayCommand(OpenPaymentCenter);
+            StartSubscriptionCheckoutCommand = new RelayCommand<int>(StartSubscriptionCheckout);
+            NavigateCommand = new RelayCommand<string>(page => SetCurrentPage(page ?? string.Empty));
+
+            ApplyCouponCommand = new AsyncRelayCommand(ApplyCouponAsync, () => IsAuthenticated && !IsCouponChecking);
+            CheckCouponCommand = new RelayCommand<int>(planId => _ = ValidateCouponAsync(planId), _ => IsAuthenticated && !IsCouponChecking);
+            OpenPaymentHistoryCommand = new RelayCommand(() => SetCurrentPage("profile-payments"));
+            OpenConnectedDevicesCommand = new RelayCommand(OpenConnectedDevices);
+            DownloadPaymentInvoiceCommand = new RelayCommand<ProfilePaymentEntry>(DownloadPaymentInvoice);
+            SelectProfilePaymentMethodCommand = new RelayCommand<string>(SelectProfilePaymentMethod);
+            ContinuePaymentCenterCommand = new AsyncRelayCommand(ContinuePaymentCenterAsync, () => IsAuthenticated && !IsProfilePaymentCheckoutLaunching);
+            OpenNotificationsCommand = new RelayCommand(() => SetCurrentPage("profile-notifications"));
+            OpenAnnouncementsCommand = new RelayCommand(() => SetCurrentPage("profile-announcements"));
+            ChangePasswordCommand = new RelayCommand(() => SetCurrentPage("profile-security"));
+            SubmitPasswordChangeCommand = new AsyncRelayCommand(SubmitPasswordChangeAsync, () => IsAuthenticated && !IsChangingPassword);
+            RefreshSubscriptionCommand = new AsyncRelayCommand(() => EnsureSubscriptionPageDataLoadedAsync(true), () => IsAuthenticated && !IsProfileSubscriptionLoading);
+            ConfirmCancelSubscriptionCommand = new AsyncRelayCommand(ConfirmCancelSubscriptionAsync, () => ShowCancelSubscription && !IsSubscriptionCancellationInProgress);
+            RefreshPaymentsCommand = new AsyncRelayCommand(() => EnsurePaymentsLoadedAsync(true), () => IsAuthenticated && !IsProfilePaymentsLoading);
+            RefreshNotificationsCommand = new AsyncRelayCommand(() => EnsureNotificationsLoadedAsync(true), () => IsAuthenticated && !IsProfileNotificationsLoading);
+            RefreshAnnouncementsCommand = new AsyncRelayCommand(() => EnsureAnnouncementsLoadedAsync(true), () => IsAuthenticated && !IsProfileAnnouncementsLoading);
+            RefreshConnectedDevicesCommand = new AsyncRelayCommand(() => EnsureConnectedDevicesLoadedAsync(true), () => IsAuthenticated && !IsProfileDevicesLoading);
+            LogoutOtherDevicesCommand = new AsyncRelayCommand(LogoutOtherDevicesAsync, () => IsAuthenticated && ProfileCanManageOtherDevices && !IsRevokingOtherDevices);
+            LogoutDeviceCommand = new RelayCommand<ProfileConnectedDeviceEntry>(LogoutDevice, CanLogoutDevice);
+            LogoutCommand = new AsyncRelayCommand(LogoutAsync, () => IsAuthenticated && !IsBusy);
+            MarkAllNotificationsReadCommand = new AsyncRelayCommand(MarkAllNotificationsReadAsync, () => IsAuthenticated && !IsProfileNotificationsLoading && !IsBusy);
+            RunSpeedTestCommand = new AsyncRelayCommand(RunSpeedTestAsync, () => IsAuthenticated && !IsSpeedTestRunning);
+            OpenLanguageSettingsCommand = new RelayCommand(OpenLanguageSettings);
+            SelectLanguageCommand = new RelayCommand<string>(SelectLanguage);
+            OpenSplitTunnelingSettingsCommand = new RelayCommand(OpenSplitTunnelingSettings);
+            OpenSupportCenterCommand = new RelayCommand(OpenSupportCenter);
+            OpenCreateSupportTicketCommand = new RelayCommand(OpenCreateSupportTicket);
+            OpenSupportTicketCommand = new RelayCommand<SupportTicket>(OpenSupportTicket, ticket => ticket is not null);
+            OpenFeedbackCommand = new RelayCommand(OpenFeedback);
+            OpenAboutGalteTiaCommand = new RelayCommand(OpenAboutGalteTia);
+            OpenPrivacyPolicyCommand = new RelayCommand(OpenPrivacyPolicy);
+            OpenConfidentialityPolicyCommand = new RelayCommand(OpenConfidentialityPolicy);
+            RefreshSupportTicketsCommand = new AsyncRelayCommand(() => EnsureSupportTicketsLoadedAsync(true), () => IsAuthenticated && !IsSupportTicketsLoading);
+            SubmitSupportTicketCommand = new AsyncRelayCommand(SubmitSupportTicketAsync, () => IsAuthenticated && !IsSubmittingSupportTicket);
+            PickSupportAttachmentCommand = new RelayCommand(PickSupportAttachment);
+            RemoveSupportAttachmentCommand = new RelayCommand(ClearSupportAttachment);
+            SubmitReplyCommand = new AsyncRelayCommand(SubmitReplyAsync, () => IsAuthenticated && !IsSubmittingReply);
+            CloseSupportTicketCommand = new AsyncRelayCommand(CloseSupportTicketAsync, () => IsAuthenticated && CanCloseSelectedSupportTicket && !IsClosingSupportTicket);
+            PickReplyAttachmentCommand = new RelayCommand(PickReplyAttachment);
+            RemoveReplyAttachmentCommand = new RelayCommand(ClearReplyAttachment);
+            SubmitFeedbackCommand = new AsyncRelayCommand(SubmitFeedbackAsync, () => IsAuthenticated && !IsSubmittingFeedback);
+            PickFeedbackAttachmentCommand = new RelayCommand(PickFeedbackAttachment);
+            RemoveFeedbackAttachmentCommand = new RelayCommand(ClearFeedbackAttachment);
+            OpenExternalLinkCommand = new RelayCommand<string>(url => OpenExternalLink(url ?? string.Empty));
+
+            ApplyLanguage("EN", updateStatusMessage: false);
+            InitializeProfilePaymentMethods();
+            _ = LoadAuthRuntimeSettingsAsync();
+        }
 
         public bool IsRegisterMode
         {
@@ -274,8 +377,8 @@ namespace GalteTia.Desktop.App.ViewModels
                 // retry.
                 Password = string.Empty;
                 await LoadServersAsync(ignoreBusy: true);
-                await EnsurePaymentMethodsLoadedAsync(ignoreBusy: true);
-                await EnsureProfileSummaryLoadedAsync(ignoreBusy: true);
+                await EnsurePaymentMethodsLoadedAsync(forceRefresh: true);
+                await EnsureProfileSummaryLoadedAsync(forceRefresh: true);
                 // A quick action queued before sign-in runs only after servers and profile data
                 // are loaded.
                 ExecutePendingQuickAction();
@@ -330,8 +433,8 @@ namespace GalteTia.Desktop.App.ViewModels
                 StatusMessage = string.Empty;
                 ClearRegisterFields();
                 await LoadServersAsync(ignoreBusy: true);
-                await EnsurePaymentMethodsLoadedAsync(ignoreBusy: true);
-                await EnsureProfileSummaryLoadedAsync(ignoreBusy: true);
+                await EnsurePaymentMethodsLoadedAsync(forceRefresh: true);
+                await EnsureProfileSummaryLoadedAsync(forceRefresh: true);
             }
             catch (VerificationRequiredException ex)
             {
@@ -425,8 +528,8 @@ namespace GalteTia.Desktop.App.ViewModels
                 // keeps the code entry screen and challenge for another try.
                 EndVerification();
                 await LoadServersAsync(ignoreBusy: true);
-                await EnsurePaymentMethodsLoadedAsync(ignoreBusy: true);
-                await EnsureProfileSummaryLoadedAsync(ignoreBusy: true);
+                await EnsurePaymentMethodsLoadedAsync(forceRefresh: true);
+                await EnsureProfileSummaryLoadedAsync(forceRefresh: true);
                 ExecutePendingQuickAction();
             }
             catch (Exception ex)
