@@ -1,5 +1,7 @@
 using System;
 using System.Windows;
+using System.Windows.Controls;
+using GalteTia.Desktop.App.ViewModels;
 
 namespace GalteTia.Desktop.App
 {
@@ -35,6 +37,31 @@ namespace GalteTia.Desktop.App
                     // Ignore focus restoration failures.
                 }
             }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        }
+
+        /// <summary>
+        /// PasswordBox.Password cannot be bound, so the security page copies each box into the view
+        /// model by its Tag.
+        /// </summary>
+        private void SecurityPasswordBox_OnPasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is not MainViewModel vm || sender is not PasswordBox passwordBox)
+            {
+                return;
+            }
+
+            switch (passwordBox.Tag as string)
+            {
+                case "current":
+                    vm.CurrentPassword = passwordBox.Password;
+                    break;
+                case "new":
+                    vm.NewPassword = passwordBox.Password;
+                    break;
+                case "confirm":
+                    vm.ConfirmPassword = passwordBox.Password;
+                    break;
+            }
         }
     }
 }
