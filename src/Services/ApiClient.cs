@@ -65,7 +65,7 @@ public sealed class ApiClient : IDisposable
     /// A null server id asks the backend to choose the server.
     /// </summary>
     public Task<ConnectionStartResult> StartConnectionAsync(int? serverId, string protocol, CancellationToken cancellationToken) =>
-        PostAsync<ConnectionStartResult>("connections/start", new { serverId, protocol, deviceUuid = _device.DeviceUuid }, cancellationToken);
+        PostAsync<ConnectionStartResult>("connections/start", new { serverId, protocol }, cancellationToken);
 
     public Task<VpnServerConfig> GetServerConfigAsync(int serverId, string protocol, CancellationToken cancellationToken) =>
         GetAsync<VpnServerConfig>($"servers/{serverId}/config?protocol={Uri.EscapeDataString(protocol)}", cancellationToken);

@@ -100,7 +100,8 @@ public sealed partial class MainViewModel : ObservableObject
     private DateTimeOffset? _profileCurrentExpiresAt;
     private int? _profileCurrentDaysLeft;
     private int? _selectedProfilePaymentPlanId;
-    private string _selectedProfilePaymentGateway = string.Empty;
+    // Card is the gateway InitializeProfilePaymentMethods preselects when nothing is chosen yet.
+    private string _selectedProfilePaymentGateway = "card";
     private CouponPreview? _couponPreview;
     private string _selectedLanguageCode = string.Empty;
     private string _statusMessage = string.Empty;
