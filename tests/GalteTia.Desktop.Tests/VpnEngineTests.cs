@@ -27,10 +27,11 @@ public sealed class VpnEngineTests(BackendFixture backend)
             PublicKey = "pbk", ShortId = "sid", ServerName = "www.example.com", Fingerprint = "chrome"
         };
 
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), settings.AppName);
         await engine.ConnectAsync(server, "vless_reality", config, new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token);
         try
         {
-            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), settings.AppName, "xray", "config.json");
+            var path = Path.Combine(folder, "xray", "config.json");
             using var written = JsonDocument.Parse(File.ReadAllText(path));
             var inbound = written.RootElement.GetProperty("inbounds")[0];
             var outbound = written.RootElement.GetProperty("outbounds")[0];
@@ -51,6 +52,7 @@ public sealed class VpnEngineTests(BackendFixture backend)
         finally
         {
             await engine.DisconnectAsync(None);
+            Directory.Delete(folder, recursive: true);
         }
 
         Assert.False(await engine.IsTunnelHealthyAsync(None));
