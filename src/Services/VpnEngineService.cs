@@ -40,13 +40,14 @@ public sealed class VpnEngineService
     {
         await DisconnectAsync(cancellationToken);
 
-        _inboundPort = FindFreePort();
-        var configPath = WriteCoreConfig(server, config, _inboundPort);
         _corePath = ResolveCorePath();
         if (!File.Exists(_corePath))
         {
             throw new InvalidOperationException("The VPN core was not found at " + _corePath + ".");
         }
+
+        _inboundPort = FindFreePort();
+        var configPath = WriteCoreConfig(server, config, _inboundPort);
 
         var startInfo = new ProcessStartInfo(_corePath)
         {
