@@ -204,30 +204,36 @@ public sealed class ApiClient : IDisposable
     private static async Task<T> ReadAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
     {
         var text = await response.Content.ReadAsStringAsync(cancellationToken);
-        JsonElement root = default;
+        JsonDocument? document = null;
         try
         {
-            root = string.IsNullOrWhiteSpace(text) ? default : JsonDocument.Parse(text).RootElement;
+            document = string.IsNullOrWhiteSpace(text) ? null : JsonDocument.Parse(text);
         }
         catch (JsonException) when (!response.IsSuccessStatusCode)
         {
         }
 
-        if (!response.IsSuccessStatusCode)
+        using (document)
         {
-            var message = root.ValueKind == JsonValueKind.Object && root.TryGetProperty("message", out var m) ? m.GetString() : null;
-            throw new InvalidOperationException(string.IsNullOrWhiteSpace(message)
-                ? $"Request failed with status {(int)response.StatusCode}."
-                : message);
-        }
+            var root = document?.RootElement ?? default;
+            if (!response.IsSuccessStatusCode)
+            {
+                var message = root.ValueKind == JsonValueKind.Object && root.TryGetProperty("message", out var m) ? m.GetString() : null;
+                throw new InvalidOperationException(string.IsNullOrWhiteSpace(message)
+                    ? $"Request failed with status {(int)response.StatusCode}."
+                    : message);
+            }
 
-        if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("verification", out var v) && v.ValueKind == JsonValueKind.Object)
-        {
-            var verification = v.Deserialize<VerificationInfo>(Json)!;
-            throw new VerificationRequiredException(verification.Message, verification);
-        }
+            if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("verification", out var v) && v.ValueKind == JsonValueKind.Object)
+            {
+                var verification = v.Deserialize<VerificationInfo>(Json)!;
+                throw new VerificationRequiredException(verification.Message, verification);
+            }
 
-        return root.Deserialize<T>(Json) ?? throw new InvalidOperationException("The server sent an empty response.");
+            return root.ValueKind == JsonValueKind.Undefined
+                ? throw new InvalidOperationException("The server sent an empty response.")
+                : root.Deserialize<T>(Json)!;
+        }
     }
 
     private sealed record ServerMessage(string Message);
