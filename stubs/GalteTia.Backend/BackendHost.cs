@@ -68,9 +68,7 @@ public sealed class BackendHost
         app.MapPost("/connections/{id:long}/heartbeat", (HttpContext context, long id, JsonObject body) =>
         {
             var log = state.OpenLog(Auth(context).Account, id);
-            log.BytesIn = Number(body, "bytesIn");
-            log.BytesOut = Number(body, "bytesOut");
-            log.Seconds = (int)Number(body, "sessionDurationSeconds");
+            RecordUsage(log, body);
             log.PingMs = (int)Number(body, "pingMs");
             log.JitterMs = (int)Number(body, "jitterMs");
             log.PacketLossPercent = body["packetLossPercent"]?.GetValue<double>() ?? 0;
@@ -80,9 +78,7 @@ public sealed class BackendHost
         app.MapPost("/connections/{id:long}/disconnect", (HttpContext context, long id, JsonObject body) =>
         {
             var log = state.OpenLog(Auth(context).Account, id);
-            log.BytesIn = Number(body, "bytesIn");
-            log.BytesOut = Number(body, "bytesOut");
-            log.Seconds = (int)Number(body, "sessionDurationSeconds");
+            RecordUsage(log, body);
             log.EndedAt = DateTimeOffset.UtcNow;
             return Message("Usage recorded.");
         });
@@ -229,6 +225,13 @@ public sealed class BackendHost
     private static string Text(JsonObject body, string name) => body[name]?.GetValue<string>() ?? "";
 
     private static long Number(JsonObject body, string name) => body[name]?.GetValue<long>() ?? 0;
+
+    private static void RecordUsage(ConnectionLog log, JsonObject body)
+    {
+        log.BytesIn = Number(body, "bytesIn");
+        log.BytesOut = Number(body, "bytesOut");
+        log.Seconds = (int)Number(body, "sessionDurationSeconds");
+    }
 
     private static object TicketView(Ticket ticket)
     {
