@@ -19,6 +19,7 @@ namespace GalteTia.Desktop.App
         /// </summary>
         private ApiClient _apiClient = null!;
         private DesktopNotificationService _notificationService = null!;
+        private VpnEngineService _engine = null!;
         private string? _startupLogPath;
         protected override void OnStartup(StartupEventArgs e)
         {
@@ -39,8 +40,8 @@ namespace GalteTia.Desktop.App
                 _apiClient = new ApiClient(settings, identity);
                 _notificationService = new DesktopNotificationService();
 
-                var engine = new VpnEngineService(settings);
-                var vm = new MainViewModel(_apiClient, engine, _notificationService);
+                _engine = new VpnEngineService(settings);
+                var vm = new MainViewModel(_apiClient, _engine, _notificationService);
 
                 ConfigureJumpList(settings.AppName);
 
@@ -71,9 +72,36 @@ namespace GalteTia.Desktop.App
 
         protected override void OnExit(ExitEventArgs e)
         {
+            StopTunnel();
             _apiClient?.Dispose();
             _notificationService?.Dispose();
             base.OnExit(e);
+        }
+
+        /// <summary>
+        /// The same engine cleanup as a disconnect, waited for on a pool thread (the dispatcher is
+        /// shutting down), so no core, system proxy or kill-switch block outlives the app.
+        /// </summary>
+        private void StopTunnel()
+        {
+            if (_engine is null)
+            {
+                return;
+            }
+
+            try
+            {
+                Task.Run(async () =>
+                {
+                    using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+                    await _engine.DisconnectAsync(cts.Token);
+                    await _engine.DisableKillSwitchAsync(cts.Token);
+                }).GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                LogException("Tunnel cleanup on exit failed.", ex);
+            }
         }
 
         /// <summary>

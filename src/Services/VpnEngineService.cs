@@ -102,8 +102,17 @@ public sealed class VpnEngineService
         _core = null;
     }
 
+    /// <summary>
+    /// A core found gone is cleaned up like a disconnect, so the saved proxy settings are back
+    /// before anything, such as a reconnect, sends requests.
+    /// </summary>
     public async Task<bool> IsTunnelHealthyAsync(CancellationToken cancellationToken)
     {
+        if (_core is { HasExited: true })
+        {
+            await DisconnectAsync(cancellationToken);
+        }
+
         return _core is { HasExited: false } && await InboundAcceptsAsync(cancellationToken);
     }
 
@@ -121,10 +130,10 @@ public sealed class VpnEngineService
         var addresses = IPAddress.TryParse(config.EndpointHost, out var parsed)
             ? new[] { parsed }
             : await Dns.GetHostAddressesAsync(config.EndpointHost, cancellationToken);
-        _killSwitchEnabled = true;
         await NetshAsync($"advfirewall firewall add rule name=\"{KillSwitchRulePrefix} Core\" dir=out action=allow program=\"{_corePath}\" enable=yes", cancellationToken);
         await NetshAsync($"advfirewall firewall add rule name=\"{KillSwitchRulePrefix} Endpoint\" dir=out action=allow protocol=TCP remoteip={string.Join(',', addresses.Select(a => a.ToString()))} remoteport={config.Port} enable=yes", cancellationToken);
         await NetshAsync("advfirewall set allprofiles firewallpolicy blockinbound,blockoutbound", cancellationToken);
+        _killSwitchEnabled = true;
     }
 
     /// <summary>

@@ -47,6 +47,8 @@ public sealed class VpnEngineTests(BackendFixture backend)
             using var http = new HttpClient(new HttpClientHandler { Proxy = proxy, UseProxy = true });
             var body = await http.GetStringAsync(backend.BaseUrl + "/desktop/runtime-settings");
             Assert.Contains("passwordResetEnabled", body);
+            // netsh is missing here, so the kill switch fails, stays off and needs no undoing.
+            await Assert.ThrowsAnyAsync<Exception>(() => engine.EnableKillSwitchAsync("vless_reality", config, None));
             await engine.DisableKillSwitchAsync(None);
         }
         finally
