@@ -545,6 +545,7 @@ public sealed partial class MainViewModel : ObservableObject
             OnPropertyChanged(nameof(ProfileDevicesConnectedBadgeText));
             OnPropertyChanged(nameof(ProfileSavedDevicesBadgeText));
             OnPropertyChanged(nameof(ProfileCanManageOtherDevices));
+            LogoutOtherDevicesCommand.RaiseCanExecuteChanged();
             OnPropertyChanged(nameof(ProfileDeviceAccessDescription));
             OnPropertyChanged(nameof(HasOtherActiveDevices));
             // Stamped only after both calls succeed.
@@ -778,6 +779,7 @@ public sealed partial class MainViewModel : ObservableObject
             OnPropertyChanged(nameof(ProfileDevicesConnectedBadgeText));
             OnPropertyChanged(nameof(ProfileSavedDevicesBadgeText));
             OnPropertyChanged(nameof(ProfileCanManageOtherDevices));
+            LogoutOtherDevicesCommand.RaiseCanExecuteChanged();
             OnPropertyChanged(nameof(ProfileDeviceAccessDescription));
             OnPropertyChanged(nameof(HasProfileConnectedDevices));
             OnPropertyChanged(nameof(HasOtherActiveDevices));
@@ -840,6 +842,16 @@ public sealed partial class MainViewModel : ObservableObject
             ProfileAnnouncements.Clear();
             ProfileConnectedDevices.Clear();
             ProfilePaymentMethods.Clear();
+            // The load times go with the lists, so the next sign-in loads every page again.
+            _profileSummaryLoadedAt = null;
+            _profileSubscriptionLoadedAt = null;
+            _profilePaymentsLoadedAt = null;
+            _profileNotificationsLoadedAt = null;
+            _profileAnnouncementsLoadedAt = null;
+            _profileDevicesLoadedAt = null;
+            _profilePaymentMethodsLoadedAt = null;
+            _supportTicketsLoadedAt = null;
+            _managedContentLoadedAt = null;
             ResetMetrics();
             ResetAuthMessages();
             ClearRegisterFields();

@@ -370,8 +370,9 @@ public sealed partial class MainViewModel : ObservableObject
 
                 SupportTicketsView.Refresh();
                 // Closing becomes possible again once the ticket is open, so the close command's
-                // binding is re-evaluated.
+                // binding and the command itself are re-evaluated.
                 OnPropertyChanged(nameof(CanCloseSelectedSupportTicket));
+                CloseSupportTicketCommand.RaiseCanExecuteChanged();
             }
 
             NewReplyMessage = string.Empty;
