@@ -312,7 +312,7 @@ public sealed class BackendState(Seed seed)
                     currentCurrency = paid ? plan.Currency : "", currentExpiresAt = paid ? account.ExpiresAt : null,
                     currentDaysLeft = paid ? daysLeft : (int?)null
                 },
-                plans = Seed.Plans.Select(item => new { item.Id, item.Name, item.Price, item.Currency, item.BillingCycle, isCurrent = item.Id == plan.Id })
+                plans = Seed.Plans.Select(item => new { item.Id, item.Name, item.Price, item.Currency, item.BillingCycle, isCurrent = paid && item.Id == plan.Id })
             };
         }
     }

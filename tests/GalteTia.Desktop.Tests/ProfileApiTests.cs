@@ -19,7 +19,9 @@ public sealed class ProfileApiTests(BackendFixture backend)
 
         Assert.Equal(("Free", "free", false), (free.Overview.PlanName, free.Overview.PlanAccessLevel, free.Overview.HasActiveSubscription));
         Assert.Equal(3, free.Plans.Count);
-        Assert.True(free.Plans.Single(plan => plan.Id == 1).IsCurrent);
+        // Only a paid subscription's plan is current, so the payment center offers a paid plan.
+        Assert.DoesNotContain(free.Plans, plan => plan.IsCurrent);
+        Assert.Equal("Premium Monthly", premium.Plans.Single(plan => plan.IsCurrent).Name);
         Assert.Equal(("Premium Monthly", "premium", true, 30), (premium.Overview.PlanName, premium.Overview.PlanAccessLevel, premium.Overview.HasActiveSubscription, premium.Overview.DaysLeft));
         Assert.Equal(9.99m, premium.Overview.CurrentPrice);
         Assert.Equal(("cancelled", true), (cancelled.CurrentStatus, cancelled.HasActiveSubscription));
