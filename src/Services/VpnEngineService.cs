@@ -117,7 +117,7 @@ public sealed class VpnEngineService
     }
 
     /// <summary>
-    /// Blocks all outbound traffic but the core's own and the server endpoint's, so nothing leaks
+    /// Blocks all outbound traffic but the core's, the app's own and the server endpoint's, so nothing leaks
     /// past the tunnel while it is down.
     /// </summary>
     public async Task EnableKillSwitchAsync(string protocol, VpnServerConfig config, CancellationToken cancellationToken)
@@ -131,7 +131,8 @@ public sealed class VpnEngineService
             ? new[] { parsed }
             : await Dns.GetHostAddressesAsync(config.EndpointHost, cancellationToken);
         await NetshAsync($"advfirewall firewall add rule name=\"{KillSwitchRulePrefix} Core\" dir=out action=allow program=\"{_corePath}\" enable=yes", cancellationToken);
-        await NetshAsync($"advfirewall firewall add rule name=\"{KillSwitchRulePrefix} Endpoint\" dir=out action=allow protocol=TCP remoteip={string.Join(',', addresses.Select(a => a.ToString()))} remoteport={config.Port} enable=yes", cancellationToken);
+        await NetshAsync($"advfirewall firewall add rule name=\"{KillSwitchRulePrefix} App\" dir=out action=allow program=\"{Environment.ProcessPath}\" enable=yes", cancellationToken);
+        await NetshAsync($"advfirewall firewall add rule name=\"{KillSwitchRulePrefix} Endpoint\" dir=out action=allow remoteip={string.Join(',', addresses.Select(a => a.ToString()))} enable=yes", cancellationToken);
         await NetshAsync("advfirewall set allprofiles firewallpolicy blockinbound,blockoutbound", cancellationToken);
         _killSwitchEnabled = true;
     }
@@ -148,6 +149,7 @@ public sealed class VpnEngineService
 
         await NetshAsync("advfirewall set allprofiles firewallpolicy blockinbound,allowoutbound", cancellationToken);
         await NetshAsync($"advfirewall firewall delete rule name=\"{KillSwitchRulePrefix} Core\"", cancellationToken);
+        await NetshAsync($"advfirewall firewall delete rule name=\"{KillSwitchRulePrefix} App\"", cancellationToken);
         await NetshAsync($"advfirewall firewall delete rule name=\"{KillSwitchRulePrefix} Endpoint\"", cancellationToken);
         _killSwitchEnabled = false;
     }
