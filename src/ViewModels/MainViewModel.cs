@@ -618,7 +618,7 @@ namespace GalteTia.Desktop.App.ViewModels
                     SelectedServer = null;
                 }
                 ApplyServerFilter();
-                StatusMessage = list.Count > 0
+                StatusMessage = Servers.Count > 0
                     ? "Servers loaded."
                     : "No VLESS servers available for your plan.";
             }
@@ -741,14 +741,21 @@ namespace GalteTia.Desktop.App.ViewModels
             catch (OperationCanceledException)
             {
                 StatusMessage = "Connection canceled.";
+                // A connect that timed out after the engine started would otherwise leave the
+                // tunnel up while the app shows it as not connected.
+                using var cleanupCts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(8));
+                await _vpnEngine.DisconnectAsync(cleanupCts.Token);
                 await SafeDisconnectOnFailure();
             }
             catch (Exception ex)
             {
-                // The kill switch is turned off before the session is reported, because a connect
-                // that failed after enabling it would otherwise leave all traffic blocked with no
-                // working tunnel.
-                await _vpnEngine.DisableKillSwitchAsync(new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(8)).Token);
+                // The kill switch is turned off and the engine stopped before the session is
+                // reported, because a connect that failed after starting them would otherwise
+                // leave all traffic blocked, or the tunnel up while the app shows it as not
+                // connected.
+                using var cleanupCts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(8));
+                await _vpnEngine.DisableKillSwitchAsync(cleanupCts.Token);
+                await _vpnEngine.DisconnectAsync(cleanupCts.Token);
                 await SafeDisconnectOnFailure();
                 StatusMessage = BuildFriendlyError(ex);
             }
