@@ -536,7 +536,7 @@ public sealed partial class MainViewModel : ObservableObject
             ApplySubscriptionData(subscription);
 
             _profileActiveDevices = Math.Max(0, deviceSummary.ActiveDevices);
-            // Total is kept at 1 or more. The devices percent likely divides by it.
+            // Total is kept at 1 or more.
             _profileTotalDevices = Math.Max(1, deviceSummary.TotalDevices);
             _profileCanManageOtherDevices = deviceSummary.CanManageOtherDevices;
             OnPropertyChanged(nameof(ProfileDevicesSummary));

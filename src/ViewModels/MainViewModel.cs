@@ -726,8 +726,8 @@ namespace GalteTia.Desktop.App.ViewModels
                 UpdateConnectedServer(server);
                 if (ShowPopupNotifications && _notificationService is not null)
                 {
-                    var language = string.IsNullOrWhiteSpace(ConnectedCountryText) ? "GalteTia" : ConnectedCountryText.Trim();
-                    _notificationService.ShowConnectionStatus("VPN connected", language);
+                    var location = string.IsNullOrWhiteSpace(ConnectedCountryText) ? "GalteTia" : ConnectedCountryText.Trim();
+                    _notificationService.ShowConnectionStatus("VPN connected", location);
                 }
                 _pingHost = ResolvePingHost(server, config);
                 _trafficMonitor = new TrafficMonitor(protocol);
