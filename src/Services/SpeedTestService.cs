@@ -152,7 +152,7 @@ public sealed class SpeedTestService : IDisposable
 
     private async Task<double> MeasureDownloadMbpsAsync(HttpClient http, CancellationToken cancellationToken)
     {
-        var url = $"https://speed.cloudflare.com/__down?bytes={8_000_000}";
+        var url = "https://speed.cloudflare.com/__down?bytes=8000000";
         // ResponseHeadersRead makes the call return after the headers, so the stopwatch below
         // times only the body transfer.
         using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);

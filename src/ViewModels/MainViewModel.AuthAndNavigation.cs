@@ -836,7 +836,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         SetCurrentPage("settings-support");
-        EnsureSupportTicketsLoadedAsync(false);
+        _ = EnsureSupportTicketsLoadedAsync(false);
     }
 
     private void OpenCreateSupportTicket()
@@ -860,7 +860,7 @@ public sealed partial class MainViewModel : ObservableObject
         SelectedTicketMessages = new ObservableCollection<SupportMessage>();
         SetCurrentPage("settings-support-view");
         // ticket is dereferenced here, so callers must pass a non-null ticket.
-        LoadSupportTicketMessagesAsync(ticket.Id);
+        _ = LoadSupportTicketMessagesAsync(ticket.Id);
     }
 
     /// <summary>
@@ -909,7 +909,7 @@ public sealed partial class MainViewModel : ObservableObject
     private void OpenConnectedDevices()
     {
         SetCurrentPage("profile-devices");
-        EnsureConnectedDevicesLoadedAsync(false);
+        _ = EnsureConnectedDevicesLoadedAsync(false);
     }
 
     private void OpenFeedback()
@@ -924,19 +924,19 @@ public sealed partial class MainViewModel : ObservableObject
     private void OpenAboutGalteTia()
     {
         SetCurrentPage("settings-about");
-        EnsureManagedContentLoadedAsync();
+        _ = EnsureManagedContentLoadedAsync();
     }
 
     private void OpenPrivacyPolicy()
     {
         SetCurrentPage("settings-privacy");
-        EnsureManagedContentLoadedAsync();
+        _ = EnsureManagedContentLoadedAsync();
     }
 
     private void OpenConfidentialityPolicy()
     {
         SetCurrentPage("settings-confidentiality");
-        EnsureManagedContentLoadedAsync();
+        _ = EnsureManagedContentLoadedAsync();
     }
 
     private async Task LoadAuthRuntimeSettingsAsync()
@@ -1023,9 +1023,8 @@ public sealed partial class MainViewModel : ObservableObject
 
     private static string GetCurrentAppVersion()
     {
-        var value = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString()
-                    ?? string.Empty;
-        return value;
+        return System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString()
+               ?? string.Empty;
     }
 
     /// <summary>

@@ -25,20 +25,16 @@ public sealed partial class MainViewModel : ObservableObject
             await RefreshTrafficMetricsAsync(CancellationToken.None);
             await RefreshPingMetricsAsync(CancellationToken.None);
 
-            // Snapshot the counters after both refreshes so the heartbeat sends one consistent set
-            // of values.
-            var traffic = new TrafficSnapshot(BytesIn, BytesOut);
-            var ping = new PingSnapshot(PingMs, JitterMs, PacketLossPercent);
             // Ten-second cap so a hung request cannot pile up behind later ticks indefinitely.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             await _apiClient.SendHeartbeatAsync(
                 _connectionLogId.Value,
-                traffic.BytesIn,
-                traffic.BytesOut,
+                BytesIn,
+                BytesOut,
                 sessionDurationSeconds: (int)(_sessionStopwatch?.Elapsed.TotalSeconds ?? 0),
-                pingMs: ping.PingMs,
-                jitterMs: ping.JitterMs,
-                packetLossPercent: ping.PacketLossPercent,
+                pingMs: PingMs,
+                jitterMs: JitterMs,
+                packetLossPercent: PacketLossPercent,
                 cts.Token);
         }
         catch

@@ -345,7 +345,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (!string.IsNullOrWhiteSpace(config.EndpointHost))
         {
-            return config.EndpointHost!;
+            return config.EndpointHost;
         }
 
         if (!string.IsNullOrWhiteSpace(server.Host))

@@ -713,7 +713,6 @@ namespace GalteTia.Desktop.App.ViewModels
             {
                 _isServerListOpen = shouldOpenServers;
                 OnPropertyChanged(nameof(IsServerListOpen));
-                return;
             }
         }
 
@@ -882,10 +881,7 @@ namespace GalteTia.Desktop.App.ViewModels
                     // Session length is cut to whole seconds, so 12.9 s is reported as 12. Without
                     // a stopwatch, 0 is sent.
                     var usedSeconds = (int)(_sessionStopwatch?.Elapsed.TotalSeconds ?? 0);
-                    // Counters are read before ResetMetrics below clears them.
-                    var bytesIn = BytesIn;
-                    var bytesOut = BytesOut;
-                    await _apiClient.DisconnectAsync(_connectionLogId.Value, bytesIn, bytesOut, usedSeconds, cts.Token);
+                    await _apiClient.DisconnectAsync(_connectionLogId.Value, BytesIn, BytesOut, usedSeconds, cts.Token);
                 }
 
                 // The disconnected state is set only after the usage report succeeds. If anything

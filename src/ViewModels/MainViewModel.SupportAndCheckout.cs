@@ -65,12 +65,13 @@ public sealed partial class MainViewModel : ObservableObject
             // are removed here; the match ignores case and surrounding spaces. Ordering is newest
             // activity first: LastMessageAt, then CreatedAt, and tickets with neither date go last
             // through MinValue.
-            var tickets = ((await _apiClient.GetSupportTicketsAsync(cts.Token)).Where(
-                    (ticket) =>
-                    {
-                        var category = (ticket.Category ?? string.Empty).Trim();
-                        return !string.Equals(category, "feedback", StringComparison.OrdinalIgnoreCase);
-                    })).OrderByDescending((ticket) => ticket.LastMessageAt ?? ticket.CreatedAt ?? DateTimeOffset.MinValue)
+            var tickets = (await _apiClient.GetSupportTicketsAsync(cts.Token))
+                .Where(ticket =>
+                {
+                    var category = (ticket.Category ?? string.Empty).Trim();
+                    return !string.Equals(category, "feedback", StringComparison.OrdinalIgnoreCase);
+                })
+                .OrderByDescending(ticket => ticket.LastMessageAt ?? ticket.CreatedAt ?? DateTimeOffset.MinValue)
                 .ToList();
 
             SupportTickets.Clear();
@@ -763,10 +764,9 @@ public sealed partial class MainViewModel : ObservableObject
             _couponPreview = null;
             // InvalidOperationException from the client is treated as a rejected coupon. Other
             // errors, such as timeouts or network failures, get the general error text.
-            var message = ex is InvalidOperationException
+            CouponStatusMessage = ex is InvalidOperationException
                 ? LocalizationService.Instance.Translate("Invalid coupon code")
                 : BuildFriendlyError(ex);
-            CouponStatusMessage = message;
             OnPropertyChanged(nameof(HasCouponPreview));
             OnPropertyChanged(nameof(CouponPreviewTitle));
             OnPropertyChanged(nameof(CouponPreviewValue));

@@ -872,7 +872,7 @@ namespace GalteTia.Desktop.App.ViewModels
             _trafficTimer?.Stop();
         }
 
-        private async void UiTimer_Tick(object? sender, EventArgs e)
+        private void UiTimer_Tick(object? sender, EventArgs e)
         {
             UpdateConnectionDuration();
         }
