@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Threading;
-using GalteTia.Desktop.App.Config;
 using GalteTia.Desktop.App.Infrastructure;
 using GalteTia.Desktop.App.Services;
 using GalteTia.Desktop.App.ViewModels;
@@ -129,10 +128,10 @@ namespace GalteTia.Desktop.App
         {
             DispatcherUnhandledException += OnDispatcherUnhandledException;
             AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
-            System.Threading.Tasks.TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
+            TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
         }
 
-        private void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+        private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
             LogException("DispatcherUnhandledException", e.Exception);
             // Marking the exception handled keeps the dispatcher running instead of terminating
@@ -156,7 +155,7 @@ namespace GalteTia.Desktop.App
             }
         }
 
-        private void OnUnobservedTaskException(object? sender, System.Threading.Tasks.UnobservedTaskExceptionEventArgs e)
+        private void OnUnobservedTaskException(object? sender, UnobservedTaskExceptionEventArgs e)
         {
             LogException("UnobservedTaskException", e.Exception);
             // Marking the exception observed stops it from being rethrown when the faulted task is

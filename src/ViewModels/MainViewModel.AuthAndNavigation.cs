@@ -1,18 +1,15 @@
 using GalteTia.Desktop.App.Infrastructure;
 using GalteTia.Desktop.App.Models;
 using GalteTia.Desktop.App.Services;
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Net.Http;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Interop;
 using System.Windows.Threading;
 
 namespace GalteTia.Desktop.App.ViewModels;

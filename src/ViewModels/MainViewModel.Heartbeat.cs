@@ -1,9 +1,6 @@
 using GalteTia.Desktop.App.Infrastructure;
-using GalteTia.Desktop.App.Services;
 using System.Net.Http;
-using System.Net.NetworkInformation;
 using System.Threading;
-using System.Windows;
 
 namespace GalteTia.Desktop.App.ViewModels;
 

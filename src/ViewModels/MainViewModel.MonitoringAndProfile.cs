@@ -2,17 +2,12 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Net.NetworkInformation;
-using System.Net.Http.Json;
-using System.Runtime.InteropServices;
-using System.Security.Authentication;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using GalteTia.Desktop.App.Infrastructure;
 using GalteTia.Desktop.App.Models;
 using GalteTia.Desktop.App.Services;
-using Forms = System.Windows.Forms;
 
 namespace GalteTia.Desktop.App.ViewModels;
 
@@ -808,12 +803,12 @@ public sealed partial class MainViewModel : ObservableObject
 
         var confirmation = LocalizationService.Instance.Translate("Are you sure you want to log out?");
         var captionText = LocalizationService.Instance.Translate("Logout");
-        var confirmationResult = System.Windows.MessageBox.Show(
+        var confirmationResult = MessageBox.Show(
             confirmation,
             captionText,
-            System.Windows.MessageBoxButton.YesNo,
-            System.Windows.MessageBoxImage.Question);
-        if (confirmationResult != System.Windows.MessageBoxResult.Yes)
+            MessageBoxButton.YesNo,
+            MessageBoxImage.Question);
+        if (confirmationResult != MessageBoxResult.Yes)
         {
             return;
         }

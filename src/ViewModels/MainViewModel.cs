@@ -362,7 +362,7 @@ namespace GalteTia.Desktop.App.ViewModels
             {
                 IsBusy = true;
                 StatusMessage = string.Empty;
-                using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(30));
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                 // Each auth call gets its own 30 second timeout. A VerificationRequiredException
                 // means the credentials were accepted but an emailed code is needed, so the flow
                 // switches to verification instead of showing an error.
@@ -425,7 +425,7 @@ namespace GalteTia.Desktop.App.ViewModels
             {
                 IsBusy = true;
                 StatusMessage = string.Empty;
-                using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(30));
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                 _session = await _apiClient.RegisterAsync(RegisterName.Trim(), RegisterEmail.Trim(), RegisterPassword, RegisterPasswordConfirm, cts.Token);
                 _apiClient.SetAuthToken(_session.Token);
                 IsAuthenticated = true;
@@ -482,7 +482,7 @@ namespace GalteTia.Desktop.App.ViewModels
                 // The old success text is cleared before the request so a failure never shows a
                 // stale success message.
                 ForgotPasswordSuccessMessage = string.Empty;
-                using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(30));
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                 ForgotPasswordSuccessMessage = await _apiClient.RequestPasswordResetAsync(email, cts.Token);
             }
             catch (Exception ex)
@@ -518,7 +518,7 @@ namespace GalteTia.Desktop.App.ViewModels
             {
                 IsBusy = true;
                 StatusMessage = "Verifying...";
-                using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(30));
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                 _session = await _apiClient.VerifyEmailOtpAsync(VerificationChallengeId, OtpCode.Trim(), cts.Token);
                 _apiClient.SetAuthToken(_session.Token);
                 IsAuthenticated = true;
@@ -565,7 +565,7 @@ namespace GalteTia.Desktop.App.ViewModels
             {
                 IsBusy = true;
                 StatusMessage = "Resending code...";
-                using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
                 var verification = await _apiClient.ResendEmailOtpAsync(VerificationChallengeId, cts.Token);
                 // The new challenge replaces the old one, and the cooldown then restarts at 60
                 // seconds.
@@ -595,7 +595,7 @@ namespace GalteTia.Desktop.App.ViewModels
             {
                 if (!ignoreBusy) IsBusy = true;
                 StatusMessage = "Loading servers...";
-                using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(30));
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                 var protocol = NormalizeProtocol(SelectedProtocol);
                 var list = await _apiClient.GetServerCatalogAsync(protocol, cts.Token);
                 // The collection is cleared only after the catalog call succeeds, so a failed load
@@ -673,7 +673,7 @@ namespace GalteTia.Desktop.App.ViewModels
                 // One 30 second budget covers the start request, config fetch, engine connect,
                 // settle delay and health check together. When it runs out, the
                 // OperationCanceledException branch handles it.
-                _connectCts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(30));
+                _connectCts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                 var ct = _connectCts.Token;
                 // Id and protocol are captured here so the request uses the values as they were
                 // when the connect began.
@@ -743,7 +743,7 @@ namespace GalteTia.Desktop.App.ViewModels
                 StatusMessage = "Connection canceled.";
                 // A connect that timed out after the engine started would otherwise leave the
                 // tunnel up while the app shows it as not connected.
-                using var cleanupCts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(8));
+                using var cleanupCts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
                 await _vpnEngine.DisconnectAsync(cleanupCts.Token);
                 await SafeDisconnectOnFailure();
             }
@@ -753,7 +753,7 @@ namespace GalteTia.Desktop.App.ViewModels
                 // reported, because a connect that failed after starting them would otherwise
                 // leave all traffic blocked, or the tunnel up while the app shows it as not
                 // connected.
-                using var cleanupCts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(8));
+                using var cleanupCts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
                 await _vpnEngine.DisableKillSwitchAsync(cleanupCts.Token);
                 await _vpnEngine.DisconnectAsync(cleanupCts.Token);
                 await SafeDisconnectOnFailure();
@@ -774,7 +774,7 @@ namespace GalteTia.Desktop.App.ViewModels
         /// a positive id, supports the current protocol and is allowed by the plan. Otherwise the
         /// first eligible server in list order is used. Returns null when nothing qualifies.
         /// </summary>
-        private GalteTia.Desktop.App.Models.ServerModel? ResolvePreferredAutoConnectServer()
+        private ServerModel? ResolvePreferredAutoConnectServer()
         {
             var protocol = NormalizeProtocol(SelectedProtocol);
             if (_lastServer != null)
@@ -799,7 +799,7 @@ namespace GalteTia.Desktop.App.ViewModels
         /// Throws instead of returning false, so callers go through the same failure path as any
         /// other connect error.
         /// </summary>
-        private async Task EnsureTunnelHealthyAsync(System.Threading.CancellationToken cancellationToken)
+        private async Task EnsureTunnelHealthyAsync(CancellationToken cancellationToken)
         {
             // Brief settle time after interface/route setup before validation.
             await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken);
@@ -903,7 +903,7 @@ namespace GalteTia.Desktop.App.ViewModels
 
             try
             {
-                using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(8));
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
                 await _apiClient.DisconnectAsync(_connectionLogId.Value, 0, 0, 0, cts.Token);
             }
             catch
