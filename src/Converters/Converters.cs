@@ -75,11 +75,11 @@ public sealed class RatingStarBrushConverter : IValueConverter
 
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        var current = value is int i ? i : 0;
+        var rating = value is int i ? i : 0;
         // A missing or non-numeric parameter becomes 0, which lights the star for any rating of
         // zero or more.
-        var currentParam = int.TryParse(parameter?.ToString(), out var p) ? p : 0;
-        return current >= currentParam ? ActiveBrush : InactiveBrush;
+        var star = int.TryParse(parameter?.ToString(), out var p) ? p : 0;
+        return rating >= star ? ActiveBrush : InactiveBrush;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
